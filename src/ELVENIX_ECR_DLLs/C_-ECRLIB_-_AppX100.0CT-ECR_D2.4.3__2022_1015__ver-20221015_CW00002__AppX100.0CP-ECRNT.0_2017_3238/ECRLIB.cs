@@ -56,7 +56,7 @@ namespace dotNET_ECRLIB
         {
             log = logMsgs;
             Test(COMMS_SERIAL, COMMS_TCP);
-            szOutFile = "logs" + "\\" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
+            szOutFile = System.IO.Path.Combine("Logs", DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
             if (valueIPOrPort.Contains("."))
             {
                 String tempIP = valueIPOrPort.Replace(".", "");
@@ -987,16 +987,22 @@ namespace dotNET_ECRLIB
         public static String mirrorMessage()
         {
             byte[] temp = new byte[30];
-            return "";
+            return MIRROR_MSG;
         }
 
         public static string mirrorMessageArabic()
         {
-            return "";
+            return fn.ConvertToEasternArabicNumerals(MIRROR_MSG);
         }
 
         public static void sendCancel()
         {
+            byte[] cmd = new byte[4];
+            fn.ClrIt(cmd, 0, cmd.Length); fn.MoveIt(cmd, "\x02\x18" + "\x03", 0, 0, 3); cmd[3] = fn.CalcLRC(cmd, 1, 2);
+            if (comms != null)
+            {
+                comms.SendData(0, "", cmd, 4);
+            }
         }
 
         public Boolean checkDeviceFn(out byte[] tid)
@@ -1343,6 +1349,7 @@ namespace dotNET_ECRLIB
             SetComms(1, cm);
             if (comms != null && COMMS_BT == comms.GetCommsType())
             {
+                System.IO.Directory.CreateDirectory("Logs");
                 comms.OpenConnection(log, szOutFile);
             }
         }
