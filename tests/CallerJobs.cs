@@ -3,17 +3,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
-using dotNET_ECRLIB;
 using Xunit;
 
-namespace ECRLIB.Tests
+namespace dotNET_ECRLIB.Tests
 {
     // The jobs of JOBS.md, called as a point-of-sale program calls them, against the terminal stand-in.
     public class CallerJobs
     {
         const string Tcp = "127.0.0.1";
         const string BtAddress = "00:11:22:33:44:55";
-        static readonly dotNET_ECRLIB.ECRLIB ecr = dotNET_ECRLIB.ECRLIB.GetInstance();
+        static readonly ECRLIB ecr = ECRLIB.GetInstance();
 
         static byte[] Field(string text)
         {
@@ -98,8 +97,8 @@ namespace ECRLIB.Tests
         {
             using (StandIn.Terminal())
             {
-                Assert.Contains("INSERT CARD", SeenDuringPurchase(dotNET_ECRLIB.ECRLIB.mirrorMessage));
-                Assert.Equal("TRANSACTION END", dotNET_ECRLIB.ECRLIB.mirrorMessage());
+                Assert.Contains("INSERT CARD", SeenDuringPurchase(ECRLIB.mirrorMessage));
+                Assert.Equal("TRANSACTION END", ECRLIB.mirrorMessage());
             }
         }
 
@@ -108,7 +107,7 @@ namespace ECRLIB.Tests
         {
             using (StandIn.Terminal())
             {
-                Assert.Contains("AMOUNT ١٢.٥٠", SeenDuringPurchase(dotNET_ECRLIB.ECRLIB.mirrorMessageArabic));
+                Assert.Contains("AMOUNT ١٢.٥٠", SeenDuringPurchase(ECRLIB.mirrorMessageArabic));
             }
         }
 
@@ -121,8 +120,8 @@ namespace ECRLIB.Tests
                 int code = 0;
                 Thread purchase = new Thread(() => code = StartSend("PUR", "500"));
                 purchase.Start();
-                Assert.True(SpinWait.SpinUntil(() => dotNET_ECRLIB.ECRLIB.mirrorMessage().StartsWith("AMOUNT"), 10000));
-                dotNET_ECRLIB.ECRLIB.sendCancel();
+                Assert.True(SpinWait.SpinUntil(() => ECRLIB.mirrorMessage().StartsWith("AMOUNT"), 10000));
+                ECRLIB.sendCancel();
                 purchase.Join();
                 Assert.Equal(0x07, code);
             }
@@ -177,7 +176,7 @@ namespace ECRLIB.Tests
         [Fact]
         public void GetInstance_GivesTheSameEcrlibEachTime()
         {
-            Assert.Same(dotNET_ECRLIB.ECRLIB.GetInstance(), dotNET_ECRLIB.ECRLIB.GetInstance());
+            Assert.Same(ECRLIB.GetInstance(), ECRLIB.GetInstance());
         }
     }
 }

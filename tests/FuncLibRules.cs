@@ -1,8 +1,7 @@
 using System.Text;
-using dotNET_ECRLIB;
 using Xunit;
 
-namespace ECRLIB.Tests
+namespace dotNET_ECRLIB.Tests
 {
     // FuncLib's public calls: those that Start_Send reads a response with, and the conversions and formatters.
     public class FuncLibRules

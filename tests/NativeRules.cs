@@ -1,9 +1,8 @@
 using System.Runtime.InteropServices;
 using System.Text;
-using dotNET_ECRLIB;
 using Xunit;
 
-namespace ECRLIB.Tests
+namespace dotNET_ECRLIB.Tests
 {
     // A90DllNative's rules for the request frame and the response, called as ECRLIB.cs calls them.
     public class NativeRules

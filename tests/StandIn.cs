@@ -7,7 +7,7 @@ using Xunit;
 // ECRLIB keeps its link in static fields: the tests run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace ECRLIB.Tests
+namespace dotNET_ECRLIB.Tests
 {
     // A stand-in that a test starts and ends: the terminal stand-in on 127.0.0.1:2000, or socat's pty COM7 wired to it.
     sealed class StandIn : IDisposable
