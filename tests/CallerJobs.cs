@@ -7,7 +7,7 @@ using Xunit;
 
 namespace dotNET_ECRLIB.Tests
 {
-    // The jobs of JOBS.md, called as a point-of-sale program calls them, against the terminal stand-in.
+    // The jobs that ECRLIB offers its callers, called as a point-of-sale program calls them, against the terminal stand-in.
     public class CallerJobs
     {
         const string Tcp = "127.0.0.1";

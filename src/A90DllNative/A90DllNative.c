@@ -1,6 +1,6 @@
 /* A90DllNative: the native part of ECRLIB, called by ECRLIB.cs through DllImport.
  * It builds the ECR's request frame and takes the DATA out of the terminal's response,
- * in the format of PROTOCOL.md. The arrays come from C# without their lengths: each field
+ * in the frame format of ECRLIB.cs. The arrays come from C# without their lengths: each field
  * is read up to its first 0 byte and never much past its size. */
 #include <stddef.h>
 #include <string.h>

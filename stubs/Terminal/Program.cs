@@ -1,5 +1,5 @@
 // Stand-in for the card terminal (a device), not the real one: a console program on
-// 127.0.0.1:2000 that answers ECRLIB's frames as ../shared/PROTOCOL.md says, each connection
+// 127.0.0.1:2000 that answers the frames that ECRLIB.cs sends and reads, each connection
 // on its own, and prints a line for each frame it gets and sends. It computes each response
 // from the request, its counters and the clock.
 // Usage: dotnet run --project stubs/Terminal -- <TID>
