@@ -12,6 +12,7 @@ namespace dotNET_ECRLIB.Tests
     {
         const string Tcp = "127.0.0.1";
         const string BtAddress = "00:11:22:33:44:55";
+        const string BtAddress2 = "00:11:22:33:44:66";
         static readonly ECRLIB ecr = ECRLIB.GetInstance();
 
         static byte[] Field(string text)
@@ -159,7 +160,7 @@ namespace dotNET_ECRLIB.Tests
         [Fact]
         public void Bluetooth_ConnectsChecksRunsAPurchaseAndDisconnects()
         {
-            Environment.SetEnvironmentVariable("BLUETOOTH_DEVICES", BtAddress + "=127.0.0.1:2000");
+            Environment.SetEnvironmentVariable("BLUETOOTH_DEVICES", BtAddress + "=127.0.0.1:2000," + BtAddress2 + "=127.0.0.1:2000");
             using (StandIn.Terminal())
             {
                 ecr.BtConnect(BtAddress);
@@ -167,6 +168,7 @@ namespace dotNET_ECRLIB.Tests
                 Assert.Equal(StandIn.Tid, Encoding.ASCII.GetString(ecr.checkDevice3(BtAddress)));
                 Assert.Equal(2, ecr.getBtConnStatus2());
                 Assert.StartsWith(Approved("43", "4200"), Purchase(BtAddress, "43", "4200"));
+                Assert.Equal(StandIn.Tid, Encoding.ASCII.GetString(ecr.checkDevice3(BtAddress2)));
                 ecr.BtDisconnect();
                 Assert.Equal(4, ecr.getBtConnStatus2());
                 Assert.Null(ecr.checkDevice3("00:11:22:33:44:99"));

@@ -130,7 +130,7 @@ namespace dotNET_ECRLIB
                     if (bluetoothClient.Connected)
                     {
                         if (bluetoothClient.RemoteEndPoint.Address.ToString() == bt_mac_addr) alreadyConn = true;
-                        else { bluetoothClient.Close(); bluetoothClient = null; }
+                        else { bluetoothClient.Close(); bluetoothClient = new BluetoothClient(); btStream = null; }
                     }
 
                     if (!alreadyConn)
