@@ -31,6 +31,10 @@ class Program
         if (tid == null)
         {
             Console.WriteLine("NO TERMINAL ANSWERS AT " + link);
+            if (bluetooth)
+            {
+                ecr.BtDisconnect();
+            }
             return;
         }
         Console.WriteLine("TID: " + Encoding.ASCII.GetString(tid));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -141,6 +142,9 @@ namespace dotNET_ECRLIB.Tests
         [Fact]
         public void StartSend_RefusesABadRequestBeforeOpeningTheLink_AndReturns0x01WithNoLink()
         {
+            // a program's first purchase, at an address that SetComms ignores: no link, an empty response
+            typeof(ECRLIB).GetField("comms", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Assert.Equal("", Purchase("", "5", "1250"));
             ecr.SetComms(1, Tcp);
             Assert.Equal(240, StartSend("PUR", "12.50"));
             Assert.Equal(0x01, StartSend("PUR", "1250"));
@@ -172,6 +176,7 @@ namespace dotNET_ECRLIB.Tests
                 ecr.BtDisconnect();
                 Assert.Equal(4, ecr.getBtConnStatus2());
                 Assert.Null(ecr.checkDevice3("00:11:22:33:44:99"));
+                Assert.Equal(4, ecr.getBtConnStatus2());
             }
         }
 

@@ -42,6 +42,10 @@ namespace dotNET_ECRLIB.Tests
             Assert.Equal(0x42, fn.BinBcdB(42));
             Assert.Equal(0x1234, fn.BinBcdW(1234));
             Assert.Equal(0x0987, fn.BinBcdW(987));
+            Assert.Equal(0x1500, fn.BinBcdW(1500));
+            byte[] sum = new byte[2];
+            Assert.Equal(0, fn.AddAmt(new byte[] { 0x12, 0x50 }, new byte[] { 0x75 }, 0, 0, 2, 1, sum, 0));
+            Assert.Equal(new byte[] { 0x13, 0x25 }, sum);
         }
 
         [Fact]
@@ -70,12 +74,13 @@ namespace dotNET_ECRLIB.Tests
         }
 
         [Fact]
-        public void GetBase36TidFromSerNo_TakesTheLast12Digits()
+        public void Base36_TidFromSerNoTakesTheLast12Digits_AndDecodesBack()
         {
             Assert.Equal("3FCOLX0C", fn.GetBase36TidFromSerNo("123456789012"));
             Assert.Equal("3FCOLX0C", fn.GetBase36TidFromSerNo("99123456789012"));
             Assert.Equal("", fn.GetBase36TidFromSerNo("12345678901"));
             Assert.Equal("", fn.GetBase36TidFromSerNo("12345678901A"));
+            Assert.Equal(new byte[] { 4, 5, 6 }, fn.GetActNoFromBase36No(Bytes("CO")));
         }
     }
 }

@@ -26,6 +26,7 @@ namespace dotNET_ECRLIB
         static string UUID_STR = "9252ba3c-a80d-4d64-940e-c4a7ed17f6bc";
         Guid BT_GUID = Guid.Parse(UUID_STR);
         static System.Timers.Timer btConnTmr = new System.Timers.Timer();
+        static ElapsedEventHandler btConnTmrHandler = null; // the newest Comms' poll: one on the shared timer
 
         bool btConnStatus;
         int btConnStatus2; // 1=BT. SEARCHING, 2=BT. CONNECTED, 3=BT. DISCONNECTING, 4=BT. NOT CONNECTED
@@ -42,7 +43,9 @@ namespace dotNET_ECRLIB
             logging = lg;
             btConnTmr.Interval = 2000;
             btConnTmr.SynchronizingObject = null;
-            btConnTmr.Elapsed += btConnTmr_Elapsed;
+            btConnTmr.Elapsed -= btConnTmrHandler;
+            btConnTmrHandler = btConnTmr_Elapsed;
+            btConnTmr.Elapsed += btConnTmrHandler;
             btConnTmr.Start();
             if (type == COMMS_BT && bluetoothClient == null) { bluetoothClient = new BluetoothClient(); }
         }
@@ -281,7 +284,7 @@ namespace dotNET_ECRLIB
                     if (bluetoothClient != null)
                     {
                         btConnStatus2 = 3;
-                        btStream.Close(); btStream = null;
+                        if (btStream != null) btStream.Close(); btStream = null;
                         bluetoothClient.Close();
                         bluetoothClient = null;
                         nRet = 1;

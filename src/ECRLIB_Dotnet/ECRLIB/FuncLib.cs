@@ -205,13 +205,13 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
 		int len =0;
 		ret = maxlen;
               len = maxlen;
-              if (  buf.Length < maxlen )
-                  len = buf.Length;
+              if (  buf.Length - pos < maxlen )
+                  len = buf.Length - pos;
 
 		for(ret = 0;ret < len; ret++,pos++)
 		{
 			
-			 if( buf[ ret ]== 0 )break;
+			 if( buf[ pos ]== 0 )break;
 
 		}
 		return ret ;
@@ -219,13 +219,16 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
    
     public int AddAmt(byte[] amt1, byte[] amt2, int pos1, int pos2, int len1, int len2, byte[] result, int pos3)
     {
-        byte[] Amt1 = new byte[len1 * 2];
-        byte[] Amt2 = new byte[len2 * 2];
+        int width = (len1 >= len2) ? len1 : len2;
+        byte[] Amt1 = new byte[width * 2];
+        byte[] Amt2 = new byte[width * 2];
         byte[] strTgt = new byte[(20)];
         long[] pow = { 0, 10, 100, 1000, 10000, 100000, 1000000, 10000000, 100000000, 1000000000, 10000000000, 100000000000 };
         int o, i, carry = 0, template = 0;
-        BfAscii(Amt1, amt1, 0, pos1, len1);
-        BfAscii(Amt2, amt2, 0, pos2, len2);
+        ChrIt(Amt1, 0x30, 0, width * 2);
+        ChrIt(Amt2, 0x30, 0, width * 2);
+        BfAscii(Amt1, amt1, (width - len1) * 2, pos1, len1);
+        BfAscii(Amt2, amt2, (width - len2) * 2, pos2, len2);
         o = StrLn(Amt1, 0, (len1 * 2));
         i = StrLn(Amt2, 0, (len2 * 2));
         template = (o >= i) ? o : i;
@@ -389,7 +392,7 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
             ret = maxlen;
             for (int i = 0; i < maxlen; i++, pos++)
             {
-                if (buf[pos] == endbyte1 && i < maxlen && buf[pos + 1] == endbyte2)
+                if (buf[pos] == endbyte1 && i + 1 < maxlen && buf[pos + 1] == endbyte2)
                 { ret = i; break; }
             }
             return ret;
@@ -734,7 +737,7 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
             byte[] ret = new byte[3];
 
             for (int i = 0; i < 2; i++)
-                result = result + (multi_by[i] * (arr[i] & 0x0f));
+                result = result + (multi_by[i] * ((arr[i] > 0x39) ? arr[i] - 0x37 : arr[i] & 0x0f));
             ret[0] = (byte)(result / 100 );
             ret[1] = (byte)((result % 100) / 10 );
             ret[2] = (byte)(result % 10 ) ;
@@ -802,11 +805,11 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
                 if (uwBIN <= 9999)
                 {
                     tempVar = (byte)((uwBIN) / 1000);
-                    r = (byte)((uwBIN) % 1000);
+                    r = (byte)((uwBIN) % 100);
                     uwBCD = tempVar;
                     uwBCD <<= 12;
 
-                    tempVar = (byte)(r / 100);
+                    tempVar = (byte)(((uwBIN) % 1000) / 100);
                     r = (byte)( r  % 100);
                     short byt;
                     byt = tempVar;

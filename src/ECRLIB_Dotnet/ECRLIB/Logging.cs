@@ -13,7 +13,7 @@ namespace dotNET_ECRLIB
        {
            if (log != 1)
                return;
-          string SLOG_Msg = System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.FFF") + ": " + txt + "\n";
+          string SLOG_Msg = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.FFF") + ": " + txt + "\n";
 
            FileStream f1 = File.Open(fname, FileMode.Append);
            if (f1 != null) 

@@ -77,7 +77,7 @@ namespace dotNET_ECRLIB
             }
             else
             {
-                if (valueIPOrPort.Substring(0, 3) != "COM")
+                if (!valueIPOrPort.StartsWith("COM"))
                 {
                     return;
                 }
@@ -95,6 +95,7 @@ namespace dotNET_ECRLIB
             }
             btConnTmr.Interval = 2000; //2000 milliseconds = 2 seconds
             btConnTmr.SynchronizingObject = null;
+            btConnTmr.Elapsed -= new System.Timers.ElapsedEventHandler(btConnTmr_Elapsed);
             btConnTmr.Elapsed += new System.Timers.ElapsedEventHandler(btConnTmr_Elapsed);
             btConnTmr.Start();
         }
@@ -114,7 +115,7 @@ namespace dotNET_ECRLIB
             catch (Exception e)
             {
                 logging.WriteLog_1(log, e.Message, szOutFile);
-                comms.CloseConnection(log, szOutFile, 1);
+                if (comms != null) comms.CloseConnection(log, szOutFile, 1);
                 fnMirrorMsgCount = 0;
                 MIRROR_MSG = "TRANSACTION END";
                 IN_START_SEND = 0;
@@ -218,6 +219,10 @@ namespace dotNET_ECRLIB
                 if (!btConnStatus)
                 {
                     logging.WriteLog_1(log, "BT CONNECTION FAILED", szOutFile);
+                    comms.CloseConnection(log, szOutFile, 0);
+                    fnMirrorMsgCount = 0;
+                    MIRROR_MSG = "TRANSACTION END";
+                    IN_START_SEND = 0;
                     return 0x01;
                 }
             }
@@ -622,7 +627,7 @@ namespace dotNET_ECRLIB
                         if (retry < 4)
                         {
                             sendRetCnt = 0;
-                            sendRetCnt = comms.SendData(log, szOutFile, new byte[] { 0x06 }, 1);
+                            sendRetCnt = comms.SendData(log, szOutFile, new byte[] { 0x15 }, 1);
                             logging.WriteLog_1(log, "(SENT NAK)LRC ERROR IN TXN RESPONSE", szOutFile);
                             logging.WriteLog_1(log, "DLL LRC = " + fn.HexToAscString2(new byte[] { lrc }, 1) + "   DATA LEN : " + resp_len, szOutFile);
                             logging.WriteLog_1(log, "RAW DATA= " + fn.HexToAscString2(trans_req_msg, Math.Min(resp_len, trans_req_msg.Length)), szOutFile);
