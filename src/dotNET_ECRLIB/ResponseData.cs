@@ -152,19 +152,19 @@ namespace dotNET_ECRLIB
         public byte[] b_addFld5 = new byte[100];
         public byte[] b_addFld6 = new byte[100];
         public byte[] b_addFld7 = new byte[100];
-        public byte[] b_TCNAME_EN = new byte[32];
+        public byte[] b_TCNAME_EN = new byte[S_TCNAME];
         public byte[] b_TCADDR_EN = new byte[32];
         public byte[] b_TCCITY_EN = new byte[32];
 
-        public byte[] b_TCNAME_AR = new byte[32];
+        public byte[] b_TCNAME_AR = new byte[S_TCNAME];
         public byte[] b_TCADDR_AR = new byte[32];
         public byte[] b_TCCITY_AR = new byte[32];
 
         public byte[] b_ST_DATE = new byte[6];
         public byte[] b_ST_TIME = new byte[6];
         public byte[] b_BANK_ID = new byte[4];
-        public byte[] b_MID = new byte[15];
-        public byte[] b_TID = new byte[16];
+        public byte[] b_MID = new byte[S_AQACCID];
+        public byte[] b_TID = new byte[S_TID];
         public byte[] b_MCC = new byte[4];
         public byte[] b_STAN = new byte[6];
         public byte[] b_RRN = new byte[12];
@@ -198,9 +198,9 @@ namespace dotNET_ECRLIB
 
         public byte[] b_SIGN_TXT1_AR = new byte[32];
         public byte[] b_SIGN_TXT1_EN = new byte[32];
-        public byte[] b_SIGN_TXT2 = new byte[42];
-        public byte[] b_SIGN_TXT3_AR = new byte[42];
-        public byte[] b_SIGN_TXT3_EN = new byte[42];
+        public byte[] b_SIGN_TXT2 = new byte[S_SIGN_TXT];
+        public byte[] b_SIGN_TXT3_AR = new byte[S_SIGN_TXT];
+        public byte[] b_SIGN_TXT3_EN = new byte[S_SIGN_TXT];
 
         public byte[] b_AUTH_TXT_AR = new byte[32];
         public byte[] b_AUTH_TXT_EN = new byte[32];
@@ -212,7 +212,7 @@ namespace dotNET_ECRLIB
         public byte[] b_COPY_STR_AR = new byte[32];
         public byte[] b_COPY_STR_EN = new byte[32];
 
-        public byte[] b_EMVDATA_STR = new byte[120];
+        public byte[] b_EMVDATA_STR = new byte[S_EMVData];
         public byte[] b_QRDATA_STR = new byte[200];
 
         public byte[] b_FTR_MADA_AR = new byte[32];
