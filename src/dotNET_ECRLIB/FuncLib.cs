@@ -170,7 +170,6 @@ namespace dotNET_ECRLIB
 		{
 			int i;
 			byte lrc = 0;
-            lrc = 0;
 			for(i = 0; i < len ; i++)
 				lrc ^= buf[pos++];
 
@@ -437,12 +436,7 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
 	{
         
 		short ret=0,i;
-        byte[] temp = new byte[5];
-        for (int j = 0; j < temp.Length; ++j)
-            temp[j] = 0;
 		i = inp ;
-        for (int j = 0; j < temp.Length; ++j)
-            temp[j] = 0;
 		if(( i <= 0x7fff))
 		{
 		ret = (short)((((i & 0xF000) >> 12) & 0x0F) * 1000);
@@ -631,13 +625,10 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
 
     public string HexToAscString2(byte[] arr, int inputLen)
         {
-            byte[] temp;
             if (inputLen == 0)
                 return "";
-            temp = new byte[(inputLen * 2)];
 
-            HexToAscString(arr, inputLen).CopyTo(temp, 0);
-            return Encoding.ASCII.GetString(temp);
+            return Encoding.ASCII.GetString(HexToAscString(arr, inputLen));
         }
     public bool checkHex(byte[] arr, int inputLen)
         {
@@ -690,7 +681,7 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
             for (int i = 0; i < inputLen; i++)
 
             {
-                if ((byte)arr[i] < 48 || (byte)arr[i] > 57)
+                if (arr[i] < 48 || arr[i] > 57)
                     rv = false;
             }
             return rv;
@@ -757,12 +748,12 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
                 ChrIt(ret, 00, 0 , arrLen);
                 if( Rght  == 1 )
                 { 
-                    MoveIt( ret, temp, 1 , 0 , (byte)arrLen - 1);
+                    MoveIt( ret, temp, 1 , 0 , arrLen - 1);
 	                ret[0] = temp[arrLen - 1];
                 }
                 else
                 { 
-                    MoveIt( ret, temp, 0 , 1 , (byte)arrLen - 1);
+                    MoveIt( ret, temp, 0 , 1 , arrLen - 1);
 	                ret[ arrLen - 1 ] = temp[ 0 ];
                 }
             }
@@ -911,8 +902,7 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
           //# Binary Conversion to byte array ( C like implementation )
       public byte[] Int2ByteArr(int ii)
         {
-            int len = 0;
-            len = 4;
+            int len = 4;
             byte[] buf = new byte[len];
 
             for (int i = 0; i < len; i++)
