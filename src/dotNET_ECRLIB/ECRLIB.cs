@@ -90,7 +90,6 @@ namespace dotNET_ECRLIB
             else if ((commsType != comms.GetCommsType()) || (valueIPOrPort != comms.GetCommsDest()))
             {
                 comms.CloseConnection(log, szOutFile, 1);
-                comms = null;
                 comms = new Comms(commsType, valueIPOrPort, logging);
             }
             btConnTmr.Interval = 2000; //2000 milliseconds = 2 seconds
@@ -134,27 +133,18 @@ namespace dotNET_ECRLIB
         {
             bool bGotAckFlag = false;
             bool TEST_MODE = false;
-            int _delay = 400;
-            byte[] start_cmd = new byte[MAX_WRITE];
             byte[] cmd = new byte[4];
-            byte[] trans_req_msg = new byte[MAX_WRITE];
             byte[] trans_req_msg_full = new byte[MAX_WRITE];
             byte[] response = new byte[MAX_WRITE];
-            byte[] local_invoke_cnt = new byte[16];
-            byte[] terminal_id = new byte[6];
-            byte[] tempChk = new byte[6];
-            byte[] sendACK_err3 = new byte[MAX_WRITE];
             int sendRetCnt = 0;
             int resp_len = 0;
-            int resp_start_pos = 0;
             int retry = 0;
             int DLL_RESP_LEN = 0;
             byte[] DLL_RESP = new byte[20000];
             int send_len = 0;
             int wait_iterations_since_retry = 0;
-            byte[] iterntcodeS = new byte[50];
-            String strIterntcodeS = "CONFIG_COMMS.txt";            
-            byte[] iterntcode = new byte[10];
+            byte[] timeoutDigits = new byte[50];
+            String strConfigFile = "CONFIG_COMMS.txt";            
             int wait_iterations = 0;
 
             if (!System.IO.Directory.Exists("Logs"))
@@ -201,7 +191,7 @@ namespace dotNET_ECRLIB
                 IN_START_SEND = 0;
                 return 0x01;
             }
-            if (commsType == 3)
+            if (commsType == COMMS_BT)
             {
                 int btConnWaitTimeOut = 0;
                 btConnStatus = comms.getBtConnStatus();
@@ -251,8 +241,8 @@ namespace dotNET_ECRLIB
                     continue;
                 }
                 logging.WriteLog_1(log, "SENT START COMMAND - RECV MSG THREAD FOR ACK OF START CMD", szOutFile);
-                fn.ClrIt(trans_req_msg, 0, trans_req_msg.Length);
-                if (comms.ReadData(log, szOutFile, out trans_req_msg, 3, 0) <= 0)
+                fn.ClrIt(response, 0, response.Length);
+                if (comms.ReadData(log, szOutFile, out response, 3, 0) <= 0)
                 {
                     logging.WriteLog_1(log, "ERROR IN RECEIVING ACK FOR START COMMAND", szOutFile);
                     if (start_cmd_retries >= 10)
@@ -267,12 +257,12 @@ namespace dotNET_ECRLIB
                 }
                 if (bGotAckFlag)
                 {
-                    if (trans_req_msg[0] == 0x06)  // If ACK is readable break
+                    if (response[0] == 0x06)  // If ACK is readable break
                         break;
                 }
                 else
                 {
-                    if (trans_req_msg[0] == 0x06) // if got ACK in one go
+                    if (response[0] == 0x06) // if got ACK in one go
                     {
                         bGotAckFlag = true;
                         break;
@@ -328,14 +318,14 @@ namespace dotNET_ECRLIB
                     }
                     else
                     {
-                        fn.ClrIt(iterntcodeS, 0, iterntcodeS.Length);
-                        if ((fn.GetBytesFromFile(out iterntcodeS, strIterntcodeS, 3)) == 1)
+                        fn.ClrIt(timeoutDigits, 0, timeoutDigits.Length);
+                        if ((fn.GetBytesFromFile(out timeoutDigits, strConfigFile, 3)) == 1)
                         {
                             wait_iterations = 0;
                             for (int i = 0; i < 3; i++)
                             {
-                                if (((iterntcodeS[i] - 0x30) >= 0) && ((iterntcodeS[i] - 0x30) <= 9))
-                                    wait_iterations = (10 * wait_iterations) + (iterntcodeS[i] - 0x30);
+                                if (((timeoutDigits[i] - 0x30) >= 0) && ((timeoutDigits[i] - 0x30) <= 9))
+                                    wait_iterations = (10 * wait_iterations) + (timeoutDigits[i] - 0x30);
                                 else
                                 {
                                     wait_iterations = 180;
@@ -358,7 +348,7 @@ namespace dotNET_ECRLIB
                         logging.WriteLog_1(log, "RCV MSG THREAD WITH " + responseTimeout + " SEC RESPONSE TIME", szOutFile);
                     }
                     Thread.Sleep(500);
-                    resp_received = comms.ReadData(log, szOutFile, out trans_req_msg, responseTimeout, 1);
+                    resp_received = comms.ReadData(log, szOutFile, out response, responseTimeout, 1);
                     if (resp_received <= 0)
                     {
                         comms.CloseConnection(log, szOutFile, 1);
@@ -372,61 +362,61 @@ namespace dotNET_ECRLIB
                 }
                 if (resp_received > 0)
                 {
-                    resp_len = Math.Min(resp_received, trans_req_msg.Length);
-                    if ((trans_req_msg[0] == 0x06) && (resp_len == 1))  // ACK
+                    resp_len = Math.Min(resp_received, response.Length);
+                    if ((response[0] == 0x06) && (resp_len == 1))  // ACK
                     {
                         logging.WriteLog_1(log, "ACK RECEIVED", szOutFile);
                         continue;
                     }
-                    if ((trans_req_msg.Length > 4) && (trans_req_msg[0] == 0x02) && (trans_req_msg[4] == 0x11))  // MIRROR MESSAGE RESPONSE
+                    if ((response.Length > 4) && (response[0] == STX) && (response[4] == 0x11))  // MIRROR MESSAGE RESPONSE
                     {
-                        if (fn.CmpBuf(trans_req_msg, String2Bytes("WRONG PIN"), 5, 0, 9) == 0) //Custom Code for wrong pin (WRONG PIN -> ENTER PIN)
+                        if (fn.CmpBuf(response, String2Bytes("WRONG PIN"), 5, 0, 9) == 0) //Custom Code for wrong pin (WRONG PIN -> ENTER PIN)
                         {
                             MIRROR_MSG = "ENTER PIN";
                         }
                         else
                         {
-                            MIRROR_MSG = Bytes2String2(trans_req_msg, 5, Math.Max(0, Math.Min(30, trans_req_msg.Length - 5)));
+                            MIRROR_MSG = Bytes2String(response, 5, Math.Max(0, Math.Min(30, response.Length - 5)));
                         }
 
                         logging.WriteLog_1(log, "MIRROR MSG RCVD - " + MIRROR_MSG, szOutFile);
                         continue;
                     }
-                    if ((trans_req_msg.Length > 5) && (trans_req_msg[0] == 0x06) && (trans_req_msg[1] == 0x02) && (trans_req_msg[5] == 0x11))  // MIRROR MESSAGE RESPONSE (SOMETIMES RCVD BOTH ACK AND MSG ON SAME BUFFER)
+                    if ((response.Length > 5) && (response[0] == 0x06) && (response[1] == STX) && (response[5] == 0x11))  // MIRROR MESSAGE RESPONSE (SOMETIMES RCVD BOTH ACK AND MSG ON SAME BUFFER)
                     {
-                        if (fn.CmpBuf(trans_req_msg, String2Bytes("REENTER PIN"), 6, 0, 11) == 0) //Custom Code for wrong pin (REENTER PIN -> ENTER PIN)
+                        if (fn.CmpBuf(response, String2Bytes("REENTER PIN"), 6, 0, 11) == 0) //Custom Code for wrong pin (REENTER PIN -> ENTER PIN)
                         {
                             MIRROR_MSG = "ENTER PIN";
                         }
                         else
                         {
-                            MIRROR_MSG = Bytes2String2(trans_req_msg, 6, Math.Max(0, Math.Min(30, trans_req_msg.Length - 6)));
+                            MIRROR_MSG = Bytes2String(response, 6, Math.Max(0, Math.Min(30, response.Length - 6)));
                         }
                         logging.WriteLog_1(log, "MIRROR MSG RCVD - " + MIRROR_MSG, szOutFile);
                         continue;
                     }
                     byte lrc;
                     int start_pos_org = 0;
-                    int stxy = 0;
+                    int stx_pos = 0;
                     int etx_pos = resp_len - 1;
                     for (; etx_pos > 0; etx_pos--)
                     {
-                        if (trans_req_msg[etx_pos] == 0x03)
+                        if (response[etx_pos] == ETX)
                         {
-                            if (trans_req_msg[etx_pos - 1] == 0x03)
+                            if (response[etx_pos - 1] == ETX)
                                 etx_pos--;
                             break;
                         }
                     }
-                    for (stxy = 0; stxy < resp_len; stxy++)
+                    for (stx_pos = 0; stx_pos < resp_len; stx_pos++)
                     {
-                        if ((stxy + 5 < resp_len) && ((trans_req_msg[stxy] == 0x02) && (trans_req_msg[stxy + 3] == 0x52) && (trans_req_msg[stxy + 4] == 0x53) && (trans_req_msg[stxy + 5] == 0x50)))
+                        if ((stx_pos + 5 < resp_len) && ((response[stx_pos] == STX) && (response[stx_pos + 3] == 0x52) && (response[stx_pos + 4] == 0x53) && (response[stx_pos + 5] == 0x50)))
                         {
-                            start_pos_org = stxy;
+                            start_pos_org = stx_pos;
                             break;
                         }
                     }
-                    int find_rsp_count = fn.GetStringCount(trans_req_msg, 0, "RSP", 3/*strlen("RSP")*/, resp_len);
+                    int find_rsp_count = fn.GetStringCount(response, 0, "RSP", 3/*strlen("RSP")*/, resp_len);
                     int rsp1_pos = 0;
                     int start_pos = 0;
                     int data_len = 0;
@@ -438,41 +428,41 @@ namespace dotNET_ECRLIB
                         for (int temp_cnt = 0; temp_cnt < find_rsp_count; temp_cnt++)
                         {
                             if (temp_cnt == 0)
-                                rsp1_pos = fn.StrLnChar_str2(trans_req_msg, 0, "RSP", 3/*strlen("RSP")*/, resp_len);
+                                rsp1_pos = fn.StrLnChar_str2(response, 0, "RSP", 3/*strlen("RSP")*/, resp_len);
                             else
                             {
-                                rsp1_pos = fn.StrLnChar_str2(trans_req_msg, rsp1_pos, "RSP", 3/*strlen("RSP")*/, resp_len - rsp1_pos);
+                                rsp1_pos = fn.StrLnChar_str2(response, rsp1_pos, "RSP", 3/*strlen("RSP")*/, resp_len - rsp1_pos);
                                 fn.ClrIt(temp, 0, temp.Length);
-                                if ((etx_pos >= start_pos_org) && (etx_pos + 2 <= trans_req_msg.Length) && (etx_pos - start_pos_org + 2 <= temp.Length))
-                                    fn.MoveIt(temp, trans_req_msg, 0, start_pos_org, etx_pos - start_pos_org + 2);
+                                if ((etx_pos >= start_pos_org) && (etx_pos + 2 <= response.Length) && (etx_pos - start_pos_org + 2 <= temp.Length))
+                                    fn.MoveIt(temp, response, 0, start_pos_org, etx_pos - start_pos_org + 2);
                             }
                         }
                         if (rsp1_pos == -1)
                             break;
                         if (rsp1_pos >= 3)
                         {
-                            if (trans_req_msg[rsp1_pos - 3] == 0x02)  // STX before RSP
+                            if (response[rsp1_pos - 3] == STX)  // STX before RSP
                             {
                                 start_pos = rsp1_pos - 3;
                                 if (rsp1_pos + 3 + 4 <= resp_len)  // 4 bytes of len
                                 {
-                                    if (fn.checkNum(trans_req_msg, rsp1_pos + 3, 4))
+                                    if (fn.checkNum(response, rsp1_pos + 3, 4))
                                     {
-                                        datalen = trans_req_msg[rsp1_pos + 3] & 0x0F;
+                                        datalen = response[rsp1_pos + 3] & 0x0F;
                                         datalen <<= 4;
-                                        datalen |= trans_req_msg[rsp1_pos + 4] & 0x0F;
+                                        datalen |= response[rsp1_pos + 4] & 0x0F;
                                         datalen <<= 4;
-                                        datalen |= trans_req_msg[rsp1_pos + 5] & 0x0F;
+                                        datalen |= response[rsp1_pos + 5] & 0x0F;
                                         datalen <<= 4;
-                                        datalen |= trans_req_msg[rsp1_pos + 6] & 0x0F;
+                                        datalen |= response[rsp1_pos + 6] & 0x0F;
                                         data_len = fn.Bcd2Bin_Word2((short)datalen);
                                         if (rsp1_pos + 3 + 4 + data_len < resp_len) // STX...RSP??LENLENLENLEND1D2D3D4D5...D??ETXLRC
                                         {
-                                            if (trans_req_msg[rsp1_pos + 3 + 4 + data_len] == 0x03)
+                                            if (response[rsp1_pos + 3 + 4 + data_len] == ETX)
                                             {
                                                 if (rsp1_pos + 3 + 4 + data_len + 1 < resp_len)
                                                 {
-                                                    if (trans_req_msg[rsp1_pos + 3 + 4 + data_len + 1] == fn.CalcLRC(trans_req_msg, start_pos + 1, data_len + 9 + 1))
+                                                    if (response[rsp1_pos + 3 + 4 + data_len + 1] == fn.CalcLRC(response, start_pos + 1, data_len + 9 + 1))
                                                     {
                                                         bGotAckFlag = true;
                                                         MIRROR_MSG = "Response Received  ";
@@ -519,21 +509,21 @@ namespace dotNET_ECRLIB
                         {
                             rsp1_pos += 3;
                             resp_len = etx_pos - start_pos_org + 2;
-                            resp_len = Math.Max(2, Math.Min(resp_len, Math.Min(temp.Length, trans_req_msg.Length) - 2));
+                            resp_len = Math.Max(2, Math.Min(resp_len, Math.Min(temp.Length, response.Length) - 2));
                             fn.ClrIt(temp, 0, temp.Length);
-                            fn.MoveIt(temp, trans_req_msg, 0, 0, Math.Min(trans_req_msg.Length, temp.Length));
-                            fn.ClrIt(trans_req_msg, 0, trans_req_msg.Length);
-                            fn.MoveIt(trans_req_msg, temp, 0, 0, resp_len);
+                            fn.MoveIt(temp, response, 0, 0, Math.Min(response.Length, temp.Length));
+                            fn.ClrIt(response, 0, response.Length);
+                            fn.MoveIt(response, temp, 0, 0, resp_len);
                             start_pos_org = 0;
                             etx_pos = resp_len;
-                            lrc = fn.CalcLRC(trans_req_msg, start_pos_org + 1, etx_pos);
-                            if (trans_req_msg[0] == STX)
+                            lrc = fn.CalcLRC(response, start_pos_org + 1, etx_pos);
+                            if (response[0] == STX)
                             {
-                                if (trans_req_msg[etx_pos] == ETX || trans_req_msg[etx_pos - 2] == ETX)
+                                if (response[etx_pos] == ETX || response[etx_pos - 2] == ETX)
                                 {
-                                    if (fn.CmpBuf(trans_req_msg, String2Bytes("MSG"), 1, 0, 3) != 0)
+                                    if (fn.CmpBuf(response, String2Bytes("MSG"), 1, 0, 3) != 0)
                                     {
-                                        if (trans_req_msg[etx_pos + 1] == lrc || trans_req_msg[1] == STX)
+                                        if (response[etx_pos + 1] == lrc || response[1] == STX)
                                         {
                                             bGotAckFlag = true;
                                             MIRROR_MSG = "Response Received  ";
@@ -547,8 +537,8 @@ namespace dotNET_ECRLIB
                             // retry the check with an STX put in front of the received data
                             fn.ClrIt(temp, 0, temp.Length);
                             temp[0] = STX;
-                            fn.MoveIt(temp, trans_req_msg, 1, 0, Math.Min(trans_req_msg.Length, temp.Length - 1));
-                            resp_len = Math.Min(resp_received + 1, Math.Min(temp.Length - 1, trans_req_msg.Length));
+                            fn.MoveIt(temp, response, 1, 0, Math.Min(response.Length, temp.Length - 1));
+                            resp_len = Math.Min(resp_received + 1, Math.Min(temp.Length - 1, response.Length));
                             etx_pos = resp_len - 1;
                             for (; etx_pos > 0; etx_pos--)
                             {
@@ -568,8 +558,8 @@ namespace dotNET_ECRLIB
                                     {
                                         if (temp[etx_pos + 1] == lrc || temp[1] == STX)
                                         {
-                                            fn.ClrIt(trans_req_msg, 0, trans_req_msg.Length);
-                                            fn.MoveIt(trans_req_msg, temp, 0, 0, resp_len);
+                                            fn.ClrIt(response, 0, response.Length);
+                                            fn.MoveIt(response, temp, 0, 0, resp_len);
                                             bGotAckFlag = true;
                                             MIRROR_MSG = "Response Received  ";
                                             logging.WriteLog_1(log, "Response Received ", szOutFile);
@@ -581,13 +571,13 @@ namespace dotNET_ECRLIB
                             }
                         }
                     }
-                    lrc = fn.CalcLRC(trans_req_msg, start_pos_org + 1, etx_pos);
+                    lrc = fn.CalcLRC(response, start_pos_org + 1, etx_pos);
 
-                    if (trans_req_msg[0] == STX)
+                    if (response[0] == STX)
                     {
-                        if (etx_pos + 1 < trans_req_msg.Length && trans_req_msg[etx_pos] == ETX && fn.CmpBuf(trans_req_msg, String2Bytes("MSG"), 1, 0, 3) != 0)
+                        if (etx_pos + 1 < response.Length && response[etx_pos] == ETX && fn.CmpBuf(response, String2Bytes("MSG"), 1, 0, 3) != 0)
                         {
-                            if (trans_req_msg[etx_pos + 1] == lrc || trans_req_msg[1] == STX)
+                            if (response[etx_pos + 1] == lrc || response[1] == STX)
                             {
                                 bGotAckFlag = true;
                                 MIRROR_MSG = "Response Received  ";
@@ -596,26 +586,26 @@ namespace dotNET_ECRLIB
                             }
                         }
                     }
-                    if ((trans_req_msg[0] == STX) && (fn.CmpBuf(trans_req_msg, String2Bytes("MSG"), 1, 0, 3) != 0))
+                    if ((response[0] == STX) && (fn.CmpBuf(response, String2Bytes("MSG"), 1, 0, 3) != 0))
                     {
                         MIRROR_MSG = "Waiting for valid response ";
                         logging.WriteLog_1(log, "Invalid Response Received ", szOutFile);
                     }
-                    else if ((trans_req_msg.Length > 5) && (trans_req_msg[0] == STX) && (trans_req_msg[4] == 0x01) && (trans_req_msg[5] == 0x01))
+                    else if ((response.Length > 5) && (response[0] == STX) && (response[4] == 0x01) && (response[5] == 0x01))
                     {
                         logging.WriteLog_1(log, "Junk Data Received ", szOutFile);
                     }
                     else
                     {
-                        if ((trans_req_msg.Length > 4) && (trans_req_msg[0] == STX) && (trans_req_msg[4] == 0x11)) // MIRROR MESSAGE RESPONSE
+                        if ((response.Length > 4) && (response[0] == STX) && (response[4] == 0x11)) // MIRROR MESSAGE RESPONSE
                         {
-                            if (fn.CmpBuf(trans_req_msg, String2Bytes("REENTER PIN"), 5, 0, 11) == 0) //CUSTOM CODE - TO DISPLAY CORRECT MSG DESPITE WRONG PIN BEING RECEIVED AS MIRROR MSG
+                            if (fn.CmpBuf(response, String2Bytes("REENTER PIN"), 5, 0, 11) == 0) //CUSTOM CODE - TO DISPLAY CORRECT MSG DESPITE WRONG PIN BEING RECEIVED AS MIRROR MSG
                             {
                                 MIRROR_MSG = "ENTER PIN";
                             }
                             else
                             {
-                                MIRROR_MSG = Bytes2String2(trans_req_msg, 5, Math.Max(0, Math.Min(30, trans_req_msg.Length - 5)));
+                                MIRROR_MSG = Bytes2String(response, 5, Math.Max(0, Math.Min(30, response.Length - 5)));
                             }
                             logging.WriteLog_1(log, "MIRROR MSG RCVD - " + MIRROR_MSG, szOutFile);
                             continue;
@@ -626,11 +616,10 @@ namespace dotNET_ECRLIB
                         }
                         if (retry < 4)
                         {
-                            sendRetCnt = 0;
                             sendRetCnt = comms.SendData(log, szOutFile, new byte[] { 0x15 }, 1);
                             logging.WriteLog_1(log, "(SENT NAK)LRC ERROR IN TXN RESPONSE", szOutFile);
                             logging.WriteLog_1(log, "DLL LRC = " + fn.HexToAscString2(new byte[] { lrc }, 1) + "   DATA LEN : " + resp_len, szOutFile);
-                            logging.WriteLog_1(log, "RAW DATA= " + fn.HexToAscString2(trans_req_msg, Math.Min(resp_len, trans_req_msg.Length)), szOutFile);
+                            logging.WriteLog_1(log, "RAW DATA= " + fn.HexToAscString2(response, Math.Min(resp_len, response.Length)), szOutFile);
                             if (sendRetCnt != 1)
                             {
                                 comms.CloseConnection(log, szOutFile, 1);
@@ -647,7 +636,7 @@ namespace dotNET_ECRLIB
                                 }
                             }
                         }
-                        else if ((trans_req_msg[0] == STX) && (resp_len >= 2) && (resp_len - 2 < trans_req_msg.Length) && (trans_req_msg[resp_len - 2] == ETX))
+                        else if ((response[0] == STX) && (resp_len >= 2) && (resp_len - 2 < response.Length) && (response[resp_len - 2] == ETX))
                         {
                             bGotAckFlag = true;
                             MIRROR_MSG = "Response Received ";
@@ -657,7 +646,6 @@ namespace dotNET_ECRLIB
                     logging.WriteLog_1(log, "RCVD SOME DATA; NOT GOOD RESPONSE; TRY AGAIN", szOutFile);
                     if (retry == 0)
                     {
-                        sendRetCnt = 0;
                         sendRetCnt = comms.SendData(log, szOutFile, new byte[] { 0x15 }, 1);
                     }
                     retry++;
@@ -731,7 +719,6 @@ namespace dotNET_ECRLIB
                     return 0x05;
                 }
                 logging.WriteLog_1(log, "RESPONSE FOR TXN REQUEST RECEIVED OK", szOutFile);
-                sendRetCnt = 0;
                 sendRetCnt = comms.SendData(log, szOutFile, new byte[] { 0x06 }, 1);
                 if (sendRetCnt != 1)
                 {
@@ -743,9 +730,8 @@ namespace dotNET_ECRLIB
                     return 0x06;
                 }
                 logging.WriteLog_1(log, "SENT ACK FOR TXN RESPONSE", szOutFile);
-                int erroc = 0;
-                erroc = ExtractResponse(trans_req_msg, Math.Min(resp_len, trans_req_msg.Length), DLL_RESP, ecrType, ECR_No1, ECR_Recpt_No1, Trans_Amt1, wait_iterations_since_retry, Msg_ID1, log);
-                if (erroc == 0 && wait_iterations_since_retry == 1)
+                DLL_RESP_LEN = ExtractResponse(response, Math.Min(resp_len, response.Length), DLL_RESP, ecrType, ECR_No1, ECR_Recpt_No1, Trans_Amt1, wait_iterations_since_retry, Msg_ID1, log);
+                if (DLL_RESP_LEN == 0 && wait_iterations_since_retry == 1)
                 {
                     logging.WriteLog_1(log, "RETRY RESPONSE FROM TERMINAL NOT VERIFIED", szOutFile);
                     fnMirrorMsgCount = 0;
@@ -755,11 +741,11 @@ namespace dotNET_ECRLIB
                 }
                 logging.WriteLog_1(log, fn.HexToAscString2(DLL_RESP, Math.Min(resp_received, DLL_RESP.Length)), szOutFile);
                 logging.WriteLog_1(log, "########## B4 COPYING RESPONSE BYTES (%d) TO RESPONSE BUFFER ###########", szOutFile);
-                fn.MoveIt(oBfr,DLL_RESP,0,0,Math.Min(erroc, Math.Min(oBfr.Length, DLL_RESP.Length)));
+                fn.MoveIt(oBfr,DLL_RESP,0,0,Math.Min(DLL_RESP_LEN, Math.Min(oBfr.Length, DLL_RESP.Length)));
                 logging.WriteLog_1(log, "COPIED RESPONSE BYTES TO RESPONSE BUFFER", szOutFile);
                 comms.CloseConnection(log, szOutFile, 1);
 
-                if ((trans_req_msg.Length > 9) && (trans_req_msg[7] == 0x43) && (trans_req_msg[8] == 0x41) && (trans_req_msg[9] == 0x4E))
+                if ((response.Length > 9) && (response[7] == 0x43) && (response[8] == 0x41) && (response[9] == 0x4E))
                 {
                     logging.WriteLog_1(log, "RECEIVED CANCEL AS TXN RESPONSE - RETURN 0x07", szOutFile);
                     MIRROR_MSG = "RECEIVED CANCEL FROM TERMINAL";
@@ -786,44 +772,44 @@ namespace dotNET_ECRLIB
         {
             int addfld5Ln = 0;
             inp.clear();
-            fn.MoveIt(inp.Msg_ID, MsgID, 0, 0, 3);
-            fn.PadLeftZeroes(ECRNo, 3, out inp.ECR_No);
-            fn.PadLeftZeroes(ECRRecptNo, 10, out inp.ECR_Recpt_No);
-            fn.PadLeftZeroes(TxnAmt, 12, out inp.Trans_Amt);
+            fn.MoveIt(inp.Msg_ID, MsgID, 0, 0, InputData.S_Msg_ID);
+            fn.PadLeftZeroes(ECRNo, InputData.S_ECR_No, out inp.ECR_No);
+            fn.PadLeftZeroes(ECRRecptNo, InputData.S_ECR_Recpt_No, out inp.ECR_Recpt_No);
+            fn.PadLeftZeroes(TxnAmt, InputData.S_Trans_Amt, out inp.Trans_Amt);
             fn.MoveIt(inp.addfield1, addfld1, 0, 0, fn.StrLn(addfld1, 0, 24));
-            int addfld2Ln = 0;
+            int addfldLn = 0;
             if (addfld2 != null)
             {
-                addfld2Ln = fn.StrLn(addfld2, 0, 24);
-                if (addfld2Ln > 0)
+                addfldLn = fn.StrLn(addfld2, 0, 24);
+                if (addfldLn > 0)
                 {
-                    fn.MoveIt(inp.addfield2, addfld2, 0, 0, addfld2Ln);
+                    fn.MoveIt(inp.addfield2, addfld2, 0, 0, addfldLn);
                 }
             }
-            addfld2Ln = 0;
+            addfldLn = 0;
             if (addfld3 != null)
             {
-                addfld2Ln = fn.StrLn(addfld3, 0, 24);
-                if (addfld2Ln > 0)
+                addfldLn = fn.StrLn(addfld3, 0, 24);
+                if (addfldLn > 0)
                 {
                     fn.MoveIt(inp.addfield3, addfld3, 0, 0, fn.StrLn(addfld3, 0, 24));
                 }
 
             }
-            addfld2Ln = 0;
+            addfldLn = 0;
             if (addfld4 != null)
             {
-                addfld2Ln = fn.StrLn(addfld4, 0, 24);
-                if (addfld2Ln > 0)
+                addfldLn = fn.StrLn(addfld4, 0, 24);
+                if (addfldLn > 0)
                 {
                     fn.MoveIt(inp.addfield4, addfld4, 0, 0, fn.StrLn(addfld4, 0, 24));
                 }
             }
-            addfld2Ln = 0;
+            addfldLn = 0;
             if (addfld5 != null)
             {                
-                addfld2Ln = fn.StrLn(addfld5, 0, 24);
-                if (addfld2Ln > 0)
+                addfldLn = fn.StrLn(addfld5, 0, 24);
+                if (addfldLn > 0)
                 {
                     fn.MoveIt(inp.addfield5, addfld5, 0, 0, fn.StrLn(addfld5, 0, 24));
                 }
@@ -873,10 +859,10 @@ namespace dotNET_ECRLIB
             fldLen += 2;
             dbgHdr += "ADD FIELD1: ";
             fldLen += 12;
-            int tmpLn = fn.StrLn(inp.addfield1, 0, 50);
+            int tmpLn = fn.StrLn(inp.addfield1, 0, InputData.S_addfield);
             if (tmpLn > 0)
             {
-                dbgHdr += Bytes2String2(inp.addfield1, 0, tmpLn);
+                dbgHdr += Bytes2String(inp.addfield1, 0, tmpLn);
                 fldLen += tmpLn;
             }
             else
@@ -888,10 +874,10 @@ namespace dotNET_ECRLIB
             fldLen += 2;
             dbgHdr += "ADD FIELD2: ";
             fldLen += 12;
-            tmpLn = fn.StrLn(inp.addfield2, 0, 50);
+            tmpLn = fn.StrLn(inp.addfield2, 0, InputData.S_addfield);
             if (tmpLn > 0)
             {
-                dbgHdr += Bytes2String2(inp.addfield2, 0, tmpLn);
+                dbgHdr += Bytes2String(inp.addfield2, 0, tmpLn);
                 fldLen += tmpLn;
             }
             else
@@ -903,10 +889,10 @@ namespace dotNET_ECRLIB
             fldLen += 2;
             dbgHdr += "ADD FIELD3: ";
             fldLen += 12;
-            tmpLn = fn.StrLn(inp.addfield3, 0, 50);
+            tmpLn = fn.StrLn(inp.addfield3, 0, InputData.S_addfield);
             if (tmpLn > 0)
             {
-                dbgHdr += Bytes2String2(inp.addfield3, 0, tmpLn);
+                dbgHdr += Bytes2String(inp.addfield3, 0, tmpLn);
                 fldLen += tmpLn;
             }
             else
@@ -918,10 +904,10 @@ namespace dotNET_ECRLIB
             fldLen += 2;
             dbgHdr += "ADD FIELD4: ";
             fldLen += 12;
-            tmpLn = fn.StrLn(inp.addfield4, 0, 50);
+            tmpLn = fn.StrLn(inp.addfield4, 0, InputData.S_addfield);
             if (tmpLn > 0)
             {
-                dbgHdr += Bytes2String2(inp.addfield4, 0, tmpLn);
+                dbgHdr += Bytes2String(inp.addfield4, 0, tmpLn);
                 fldLen += tmpLn;
             }
             else
@@ -933,10 +919,10 @@ namespace dotNET_ECRLIB
             fldLen += 2;
             dbgHdr += "ADD FIELD5: ";
             fldLen += 12;
-            tmpLn = fn.StrLn(inp.addfield5, 0, 50);
+            tmpLn = fn.StrLn(inp.addfield5, 0, InputData.S_addfield);
             if (tmpLn > 0)
             {
-                dbgHdr += Bytes2String2(inp.addfield5, 0, tmpLn);
+                dbgHdr += Bytes2String(inp.addfield5, 0, tmpLn);
                 fldLen += tmpLn;
             }
             else
@@ -991,7 +977,6 @@ namespace dotNET_ECRLIB
         // =================================
         public static String mirrorMessage()
         {
-            byte[] temp = new byte[30];
             return MIRROR_MSG;
         }
 
@@ -1016,9 +1001,6 @@ namespace dotNET_ECRLIB
             int maxRetryCount = 9;
             byte[] cmd = new byte[4]; //SCRIPT TO CHECK IF TERMINAL CAN BE CONNECTED TO
             byte[] cmd2 = new byte[60];
-            byte[] iterntcodeS = new byte[2];
-            byte[] iterntcode = new byte[10];
-            String fNameSlog = DateTime.Now.ToString("yyyy-MM-dd") + "_chkDvcs.txt";
             byte[] fContent = new byte[2048];
             tid = String2Bytes("TID UNAVAILABLE ");
             if (!System.IO.Directory.Exists("Logs"))
@@ -1038,7 +1020,7 @@ namespace dotNET_ECRLIB
                 comms.CloseConnection(log, szOutFile, 0);
                 return false;
             }
-            if (commsType == 3)
+            if (commsType == COMMS_BT)
             {
                 int btConnWaitTimeOut = 0;
                 btConnStatus = comms.getBtConnStatus();
@@ -1079,7 +1061,6 @@ namespace dotNET_ECRLIB
                     continue;
                 }
                 logging.WriteLog_1(log, "CHKDEVICE SCRIPT WRITE OK", szOutFile);
-                resp_len = -1;
                 resp_len = comms.ReadData(log, szOutFile, out fContent, 3, 0);
                 if (resp_len <= 0)
                 {
@@ -1118,7 +1099,6 @@ namespace dotNET_ECRLIB
                                 continue;
                             }
                             fn.ClrIt(fContent, 0, fContent.Length);
-                            resp_len = -1;
                             resp_len = comms.ReadData(log, szOutFile, out fContent, 3, 0);
                             if (resp_len <= 0)
                             {
@@ -1142,7 +1122,7 @@ namespace dotNET_ECRLIB
                         fn.MoveIt(tid, "TID UNAVAILABLE ", 0, 0, 16);
                         logging.WriteLog_1(log, "CHKDEVICE RCVD ACK OK TID absent", szOutFile);
                     }
-                    if (commsType != 3)
+                    if (commsType != COMMS_BT)
                     {
                         comms.CloseConnection(log, szOutFile, 1);
                     }
@@ -1167,9 +1147,6 @@ namespace dotNET_ECRLIB
             int maxRetryCount = 9;
             byte[] cmd = new byte[4]; //SCRIPT TO CHECK IF TERMINAL CAN BE CONNECTED TO
             byte[] cmd2 = new byte[60];
-            byte[] iterntcodeS = new byte[2];
-            byte[] iterntcode = new byte[10];
-            String fNameSlog = DateTime.Now.ToString("yyyy-MM-dd") + "_chkDvcs.txt";
             byte[] fContent = new byte[2048];
             tid = String2Bytes("TID UNAVAILABLE ");
             if (!System.IO.Directory.Exists("Logs"))
@@ -1189,7 +1166,7 @@ namespace dotNET_ECRLIB
                 comms.CloseConnection(log, szOutFile, 0);
                 return false;
             }
-            if (commsType == 3)
+            if (commsType == COMMS_BT)
             {
                 int btConnWaitTimeOut = 0;
                 btConnStatus = comms.getBtConnStatus();
@@ -1230,7 +1207,6 @@ namespace dotNET_ECRLIB
                     continue;
                 }
                 logging.WriteLog_1(log, "CHKDEVICE SCRIPT WRITE OK", szOutFile);
-                resp_len = -1;
                 Thread.Sleep(500);
                 resp_len = comms.ReadData(log, szOutFile, out fContent, 3, 0);
                 if (resp_len <= 0)
@@ -1270,7 +1246,6 @@ namespace dotNET_ECRLIB
                                 continue;
                             }
                             fn.ClrIt(fContent, 0, fContent.Length);
-                            resp_len = -1;
                             resp_len = comms.ReadData(log, szOutFile, out fContent, 3, 0);
                             if (resp_len <= 0)
                             {
@@ -1294,7 +1269,7 @@ namespace dotNET_ECRLIB
                         fn.MoveIt(tid, "TID UNAVAILABLE ", 0, 0, 16);
                         logging.WriteLog_1(log, "CHKDEVICE RCVD ACK OK TID absent", szOutFile);
                     }
-                    if (commsType != 3)
+                    if (commsType != COMMS_BT)
                     {
                         comms.CloseConnection(log, szOutFile, 1);
                     }
@@ -1321,7 +1296,7 @@ namespace dotNET_ECRLIB
         {
             return System.Text.Encoding.ASCII.GetString(b);
         }
-        private static String Bytes2String2(byte[] b, int pos, int ln)
+        private static String Bytes2String(byte[] b, int pos, int ln)
         {
             return System.Text.Encoding.ASCII.GetString(b, pos, ln);
         }
