@@ -801,7 +801,6 @@ public  int StrLn( byte[] buf,int pos, int maxlen)
                     uwBCD <<= 12;
 
                     tempVar = (byte)(((uwBIN) % 1000) / 100);
-                    r = (byte)( r  % 100);
                     short byt;
                     byt = tempVar;
                     uwBCD |= (short)( byt << 8);
