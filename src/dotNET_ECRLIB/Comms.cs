@@ -284,7 +284,7 @@ namespace dotNET_ECRLIB
                     if (bluetoothClient != null)
                     {
                         btConnStatus2 = 3;
-                        if (btStream != null) btStream.Close(); btStream = null;
+                        if (btStream != null) { btStream.Close(); btStream = null; }
                         bluetoothClient.Close();
                         bluetoothClient = null;
                         nRet = 1;
